@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Sentry;
+using Sentry.Extensions.Logging;
 using SentryRepro.Data;
 
 namespace SentryRepro
