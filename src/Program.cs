@@ -37,8 +37,8 @@ namespace SentryRepro
                         o.MaxQueueItems = 100;
 
                         o.AddLogEntryFilter((category, level, eventId, exception) =>
-                            !(eventId.Id == 10000 && eventId.Name == "Microsoft.EntityFrameworkCore.Update.SaveChangesFailed") ||
-                            !(category == "Microsoft.EntityFrameworkCore.Database.Command")
+                            (eventId.Id == 10000 && eventId.Name == "Microsoft.EntityFrameworkCore.Update.SaveChangesFailed") ||
+                            (category == "Microsoft.EntityFrameworkCore.Database.Command")
                         );
 
                     });

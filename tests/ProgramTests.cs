@@ -37,6 +37,8 @@ namespace SentryRepro.Tests
 
             Assert.Single(Regex.Matches(output, "Exception Stacktrace:"));
             Assert.Contains("FAILING_CK_CONSTRAINT", events.ToString());
+            // The log entry filter drops only EF Core's own save and command entries; the program's logs stay breadcrumbs.
+            Assert.Contains("Scope B log message.", events.ToString());
             using (var db = Database.Context(connectionString))
             {
                 Assert.Equal(1L, Database.Scalar(db, Database.ConstraintCount));
