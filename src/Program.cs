@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Sentry;
@@ -37,7 +38,7 @@ namespace SentryRepro
                         o.MaxQueueItems = 100;
 
                         o.AddLogEntryFilter((category, level, eventId, exception) =>
-                            (eventId.Id == 10000 && eventId.Name == "Microsoft.EntityFrameworkCore.Update.SaveChangesFailed") ||
+                            (eventId.Id == CoreEventId.SaveChangesFailed.Id && eventId.Name == "Microsoft.EntityFrameworkCore.Update.SaveChangesFailed") ||
                             (category == "Microsoft.EntityFrameworkCore.Database.Command")
                         );
 
